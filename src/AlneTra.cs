@@ -7,8 +7,6 @@ using System.Web.UI.WebControls;
 using System.Web.UI.WebControls.WebParts;
 using System.Runtime.InteropServices;
 using Microsoft.SharePoint;
-using Microsoft.SharePoint.Utilities;
-using Microsoft.SharePoint.WebPartPages;
 using System.DirectoryServices;
 
 
