@@ -43,8 +43,11 @@ namespace System.DirectoryServices
         // The index of the account's line, with that password unless it is null; -1 when there is none.
         internal static int Find(string root, string user, string password)
         {
-            return Array.FindIndex(File.ReadAllLines(Environment.GetEnvironmentVariable("ACCOUNTS_FILE")), line => line.Split(' ').Length == 3
-                && line.StartsWith(root + " " + user + " ") && (password == null || line.EndsWith(" " + password)));
+            return Array.FindIndex(File.ReadAllLines(Environment.GetEnvironmentVariable("ACCOUNTS_FILE")), line =>
+            {
+                string[] account = line.Split(' ');
+                return account.Length == 3 && account[0] == root && account[1] == user && (password == null || account[2] == password);
+            });
         }
 
         public object Invoke(string methodName, params object[] args)
