@@ -10,6 +10,7 @@ namespace AlneTra.Tests
     {
         private string accounts = Path.GetTempFileName();
         private AlneTra part = new AlneTra();
+        private string localAccount = "WinNT://" + Environment.MachineName + " " + Environment.UserName + " ";
 
         public AlneTraTests()
         {
@@ -30,7 +31,7 @@ namespace AlneTra.Tests
         public void ShowsTheFormWithTheUsersName()
         {
             StringWriter html = new StringWriter();
-            part.FindControl("lblTitle");
+            part.FindControl("lblTitle"); // builds the child controls, as the page's PreRender does
             part.RenderControl(new HtmlTextWriter(html));
             Assert.Contains(Environment.UserName + " 请修改密码：", html.ToString());
             Assert.Equal(3, html.ToString().Split(new[] { "type=\"password\"" }, StringSplitOptions.None).Length - 1);
@@ -39,21 +40,19 @@ namespace AlneTra.Tests
         [Fact]
         public void RefusesDifferentNewPasswords()
         {
-            string line = "WinNT://" + Environment.MachineName + " " + Environment.UserName + " old";
-            File.WriteAllText(accounts, line + "\n");
+            File.WriteAllText(accounts, localAccount + "old\n");
             Assert.Equal("两次输入不一致！", ClickOK("old", "new1", "new2"));
-            Assert.Equal(line + "\n", File.ReadAllText(accounts));
+            Assert.Equal(localAccount + "old\n", File.ReadAllText(accounts));
         }
 
         [Fact]
         public void ChangesTheLocalPassword()
         {
-            string line = "WinNT://" + Environment.MachineName + " " + Environment.UserName + " ";
-            File.WriteAllText(accounts, line + "old\n");
+            File.WriteAllText(accounts, localAccount + "old\n");
             Assert.StartsWith("更改失败,错误信息:", ClickOK("wrong", "new", "new"));
-            Assert.Equal(line + "old\n", File.ReadAllText(accounts));
+            Assert.Equal(localAccount + "old\n", File.ReadAllText(accounts));
             Assert.Equal("更改本机密码，操作成功！", ClickOK("old", "new", "new"));
-            Assert.Equal(line + "new\n", File.ReadAllText(accounts));
+            Assert.Equal(localAccount + "new\n", File.ReadAllText(accounts));
         }
 
         [Fact]
