@@ -128,11 +128,15 @@ namespace AlneTra
                 using (System.DirectoryServices.DirectoryEntry ldapEntry = new System.DirectoryServices.DirectoryEntry(LDAPPath, DomainName + "\\" + UserName, oldPass))
                 {
 
-                    DirectorySearcher dirSearcher = new DirectorySearcher(ldapEntry);
-                    dirSearcher.Filter = "(&(objectClass=user)(sAMAccountName=" + UserName + "))";
-                    System.DirectoryServices.DirectoryEntry user = dirSearcher.FindOne().GetDirectoryEntry();
-                    user.Invoke("ChangePassword", new object[] { oldPass, newPass });
-                    user.CommitChanges();
+                    using (DirectorySearcher dirSearcher = new DirectorySearcher(ldapEntry))
+                    {
+                        dirSearcher.Filter = "(&(objectClass=user)(sAMAccountName=" + UserName + "))";
+                        using (System.DirectoryServices.DirectoryEntry user = dirSearcher.FindOne().GetDirectoryEntry())
+                        {
+                            user.Invoke("ChangePassword", new object[] { oldPass, newPass });
+                            user.CommitChanges();
+                        }
+                    }
                 }
 
                 return "更改域用户密码，操作成功！";
@@ -146,11 +150,13 @@ namespace AlneTra
         {
             try
             {
-                DirectoryEntry localDirectory = new DirectoryEntry("WinNT://" + LocalHostName + ",computer");
-                DirectoryEntry childEntry = localDirectory.Children.Find(UserName);
-                childEntry.Invoke("ChangePassword", new object[] { oldPass, newPass });
-                childEntry.CommitChanges();
-                return "更改本机密码，操作成功！";
+                using (DirectoryEntry localDirectory = new DirectoryEntry("WinNT://" + LocalHostName + ",computer"))
+                using (DirectoryEntry childEntry = localDirectory.Children.Find(UserName))
+                {
+                    childEntry.Invoke("ChangePassword", new object[] { oldPass, newPass });
+                    childEntry.CommitChanges();
+                    return "更改本机密码，操作成功！";
+                }
             }
             catch (Exception ex)
             {

@@ -90,7 +90,7 @@ namespace System.DirectoryServices
         }
     }
 
-    public class DirectorySearcher
+    public class DirectorySearcher : IDisposable
     {
         private DirectoryEntry searchRoot;
 
@@ -109,6 +109,10 @@ namespace System.DirectoryServices
             if (DirectoryEntry.Find(searchRoot.Path, name, null) < 0)
                 return null;
             return new SearchResult(new DirectoryEntry(searchRoot.Path + "/" + name));
+        }
+
+        public void Dispose()
+        {
         }
     }
 
