@@ -101,13 +101,12 @@ namespace AlneTra
             {
                 if (Environment.MachineName == Environment.UserDomainName)
                 {
-                    SPSecurity.CodeToRunElevated ConvertForm = delegate()
+                    SPSecurity.CodeToRunElevated changeLocalPassword = delegate()
                     {
                         lblInfo.Text = ChangeLocalUserPassword(Environment.MachineName, lblTitle.Text.Substring(0, lblTitle.Text.IndexOf(" ")), tboldPass.Text, tbnewPass.Text, "", "");
                     };
 
-                    SPSecurity.RunWithElevatedPrivileges(ConvertForm);
-                    ;
+                    SPSecurity.RunWithElevatedPrivileges(changeLocalPassword);
                 }
                 else
                 {
