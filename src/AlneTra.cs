@@ -122,7 +122,6 @@ namespace AlneTra
             try
             {
                 string LDAPPath = "LDAP://" + DomainName;
-                string userPath = DomainName + "\\" + UserName;
 
                 using (System.DirectoryServices.DirectoryEntry ldapEntry = new System.DirectoryServices.DirectoryEntry(LDAPPath, DomainName + "\\" + UserName, oldPass))
                 {
